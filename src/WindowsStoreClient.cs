@@ -54,7 +54,7 @@ internal sealed class WindowsStoreClient : IWindowsStoreClient, IDisposable
                 : context;
         }
         // A failed bind leaves initializedWindow unchanged, so the next call with the same handle
-        // tries again instead of assuming success.
+        // tries again instead of assuming success; a purchase gets the bind error itself.
         if (owner != initializedWindow)
         {
             try
@@ -62,7 +62,7 @@ internal sealed class WindowsStoreClient : IWindowsStoreClient, IDisposable
                 WinRT.Interop.InitializeWithWindow.Initialize(context, owner);
                 initializedWindow = owner;
             }
-            catch (Exception)
+            catch (Exception) when (!requireWindow)
             {
             }
         }
@@ -133,8 +133,8 @@ internal sealed class WindowsStoreClient : IWindowsStoreClient, IDisposable
         WindowsStoreItem item, WindowsStoreSkuItem? sku, string? developerOfferId,
         CancellationToken cancellationToken)
     {
-        // Called only for its check: with no owner window it throws DeveloperError before any
-        // purchase starts.
+        // Called only for its checks: with no owner window it throws DeveloperError, and a failed
+        // bind throws its error, before any purchase starts.
         GetContext(true);
         var purchaseProperties = new Windows.Services.Store.StorePurchaseProperties();
         // The developer offer id travels as ExtendedJsonData; with a null or empty id no JSON is
